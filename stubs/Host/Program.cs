@@ -21,6 +21,7 @@ while ((line = Console.ReadLine()) != null)
     if (a.Length == 0) continue;
     try
     {
+        if (!new[] { "spawn", "state", "hit", "wait" }.Contains(a[0])) throw new FormatException("unknown command " + a[0]);
         bool spawn = a[0] == "spawn", wait = a[0] == "wait";
         int n = spawn ? enemies.Count + 1 : wait ? 0 : int.Parse(a[1]);
         EnemyAI enemy = spawn || wait ? null : enemies[n - 1];
@@ -40,7 +41,6 @@ while ((line = Console.ReadLine()) != null)
             case "state": enemy.currentBehaviourStateIndex = int.Parse(a[2]); break;
             case "hit": enemy.HitEnemyServerRpc(a.Length > 3 ? int.Parse(a[3]) : 1, int.Parse(a[2])); break;
             case "wait": delta = float.Parse(a[1], CultureInfo.InvariantCulture); break;
-            default: throw new FormatException("unknown command " + a[0]);
         }
         Engine.RunFrame(delta);
         // After a wait, every enemy's status; else the one the command named.
