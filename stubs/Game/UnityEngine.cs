@@ -87,7 +87,7 @@ namespace UnityEngine
             Waiting.RemoveAll(w => w.Due <= Time.time);
             // A coroutine stops with the behaviour that runs it.
             foreach (var w in due) if (w.Owner != null) Step(w.Owner, w.Routine);
-            foreach (var obj in PendingDestroys.ToArray()) obj.MarkDestroyed();
+            foreach (var obj in PendingDestroys) obj.MarkDestroyed();
             PendingDestroys.Clear();
         }
 
