@@ -301,9 +301,9 @@ namespace KillableJester
 
             string state = GetStateName(enemy).ToLowerInvariant();
 
-            // Chasing / popped states first, then closed / boxed / idle states
-            if (state.Contains("chas") || state.Contains("attack") || state.Contains("hunt") || state.Contains("pop")) return true;
-            if (state.Contains("clos") || state.Contains("open") || state.Contains("idle") || state.Contains("crank") || state.Contains("box")) return false;
+            // Chasing / popped / open states first, then closed / boxed / idle states
+            if (state.Contains("chas") || state.Contains("attack") || state.Contains("hunt") || state.Contains("pop") || state.Contains("open")) return true;
+            if (state.Contains("clos") || state.Contains("idle") || state.Contains("crank") || state.Contains("box")) return false;
 
             // Unknown state name: fall back to a pop-up timer field, if one exists.
             float? popUp = FindFloatField(enemy.GetType(), enemy, "popUpTimer", "popupTimer", "jesterPopTimer", "popTimer");

@@ -154,9 +154,14 @@ namespace KillableJester.Tests
         }
 
         [Fact]
-        public void UnknownStateNameFallsBackToPopUpTimer()
+        public void OpenStateNameCountsAndUnknownNameFallsBackToPopUpTimer()
         {
             Plugin.HitsToKill.Value = 1;
+            var opened = Spawn<JesterAI>("Jester", 0, "Opened");
+            opened.popUpTimer = 5f;
+            Hit(opened);
+            Assert.True(opened == null);
+
             var jester = Spawn<JesterAI>("Jester", 0, "Wandering");
             jester.popUpTimer = 5f;
             Hit(jester);
