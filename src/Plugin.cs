@@ -348,8 +348,7 @@ namespace KillableJester
                 int idx = -1;
                 if (F_StateIndex != null)
                 {
-                    var v = F_StateIndex.GetValue(enemy);
-                    if (v is int iv) idx = iv;
+                    if (F_StateIndex.GetValue(enemy) is int iv) idx = iv;
                 }
                 if (states == null || idx < 0) return "";
 
