@@ -365,10 +365,10 @@ namespace KillableJester
                 }
                 if (cur == null) return "";
 
-                var st = cur.GetType();
-                var f = st.GetField("name", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                var t = cur.GetType();
+                var f = t.GetField("name", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 if (f != null) return (f.GetValue(cur) as string) ?? "";
-                var p = st.GetProperty("name", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                var p = t.GetProperty("name", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 if (p != null) return (p.GetValue(cur) as string) ?? "";
             }
             catch (System.Exception e)
